@@ -8,7 +8,6 @@ using System.Threading;
 using Tekla.Structures;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.Operations;
-using Tekla.Structures.Model.UI;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Plugins;
 

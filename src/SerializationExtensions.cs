@@ -14,9 +14,22 @@ namespace CEPlugin
     {
         static Model model;
 
-        internal static void Initialize(Model _model)
+        internal static void Initialize(this Model _model)
         {
             model = _model;
+        }
+
+        /// <summary>
+        /// Reads the companion application's payload: an Int32 byte count at offset 0 followed by
+        /// that many UTF-8 bytes. A count of 0 means that nothing has been sent yet.
+        /// </summary>
+        internal static bool GetData(this System.IO.MemoryMappedFiles.MemoryMappedViewAccessor accessor, out string data)
+        {
+            int length = accessor.ReadInt32(0);
+            byte[] bytes = new byte[length];
+            accessor.ReadArray(sizeof(int), bytes, 0, length);
+            data = System.Text.Encoding.UTF8.GetString(bytes);
+            return length != 0;
         }
 
         internal static string SerializeAsString(this System.Collections.Generic.List<Tekla.Structures.Plugins.PluginBase.InputDefinition> definitions)

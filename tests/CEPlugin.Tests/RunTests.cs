@@ -1,0 +1,67 @@
+using System.IO;
+using Tekla.Structures.Model;
+using Xunit;
+
+namespace CEPlugin.Tests
+{
+    public class RunTests
+    {
+        const string CS = @"""ComponentCoordinateSystem"":{""Origin"":{""X"":0,""Y"":0,""Z"":0},""AxisX"":{""X"":1,""Y"":0,""Z"":0},""AxisY"":{""X"":0,""Y"":1,""Z"":0}},
+            ""CoordinateSystemDisplacement"":{""X"":10,""Y"":20,""Z"":30}";
+
+        public const string BEAM = @"{""Type"":""BEAM"",""ID"":1,""Name"":""Балка"",""Class"":""5"",
+            ""Profile"":{""ProfileString"":""HEA200""},""Material"":{""MaterialString"":""S235""},
+            ""Position"":{""Depth"":0},""PartNumber"":{""Prefix"":""P""},""AssemblyNumber"":{""Prefix"":""A""},""DeformingData"":{},
+            ""StartPoint"":{""X"":0,""Y"":0,""Z"":0},""EndPoint"":{""X"":1000,""Y"":0,""Z"":0},""StartPointOffset"":{},""EndPointOffset"":{}}";
+
+        public static string Payload(string items, string extra = "") => $@"{{{CS},""Items"":[{items}]{extra}}}";
+
+        [Fact]
+        public void Without_payload_asks_the_companion_for_data()
+        {
+            var outcome = Host.Run(null);
+
+            Assert.True(outcome.Result);
+            Assert.Equal("CE_PLUGIN_REQUEST_CHANGING", outcome.Signal);
+            Assert.Equal(outcome.Component.Identifier.ID, outcome.SignalledId);
+            Assert.Empty(outcome.Created);
+        }
+
+        [Fact]
+        public void Payload_with_a_beam_builds_it_and_reports_the_change()
+        {
+            var outcome = Host.Run(Payload(BEAM));
+
+            Assert.True(outcome.Result);
+            Assert.Equal("CE_PLUGIN_CHANGED", outcome.Signal);
+            Assert.Equal(outcome.Component.Identifier.ID, outcome.SignalledId);
+            var beam = outcome.Single<Beam>();
+            Assert.Equal("HEA200", beam.Profile.ProfileString);
+            Assert.Equal((10, 20, 30), (beam.StartPoint.X, beam.StartPoint.Y, beam.StartPoint.Z));
+            Assert.Equal((1010, 20, 30), (beam.EndPoint.X, beam.EndPoint.Y, beam.EndPoint.Z));
+            Assert.NotNull(Host.Dynamic(outcome.Component, "CHANGED"));
+        }
+
+        [Fact]
+        public void Boolean_part_on_an_unknown_father_fails_the_rebuild()
+        {
+            var outcome = Host.Run(Payload(@"{""Type"":""BOOLEAN_PART"",""ID"":2,""Father"":99}"));
+
+            Assert.False(outcome.Result);
+            Assert.Equal("CE_PLUGIN_CHANGED_WRONG", outcome.Signal);
+            Assert.Empty(outcome.Created);
+        }
+
+        [Fact]
+        public void Without_the_companion_the_error_goes_to_the_log()
+        {
+            long logged = File.Exists(Host.LogPath) ? new FileInfo(Host.LogPath).Length : 0;
+
+            var outcome = Host.Run("", with_companion: false);
+
+            Assert.False(outcome.Result);
+            string log = File.ReadAllText(Host.LogPath).Substring((int)logged);
+            Assert.Contains("FileNotFoundException", log);
+        }
+    }
+}
