@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Companion;
+using Newtonsoft.Json.Linq;
 using Tekla.Structures.Model;
 using Tekla.Structures.Plugins;
 using Xunit;
@@ -60,6 +61,38 @@ namespace CEPlugin.Tests
             outcome.Created = Model.GetAllObjects().Where(o => o.Identifier.ID > last_id).ToList();
             return outcome;
         }
+
+        public static object P(double x, double y, double z) => new { X = x, Y = y, Z = z };
+
+        // A payload in global axes displaced by (10, 20, 30); rest adds or replaces top-level fields.
+        public static string Payload(object items, object rest = null)
+        {
+            var payload = JObject.FromObject(new
+            {
+                ComponentCoordinateSystem = new { Origin = P(0, 0, 0), AxisX = P(1, 0, 0), AxisY = P(0, 1, 0) },
+                CoordinateSystemDisplacement = P(10, 20, 30),
+                Items = items,
+                DynamicProperties = new object[0],
+                AssemblyParts = new object[0]
+            });
+            return With(payload, rest).ToString();
+        }
+
+        public static JObject With(object item, object more)
+        {
+            var result = JObject.FromObject(item);
+            if (more != null)
+                result.Merge(JObject.FromObject(more), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+            return result;
+        }
+
+        // A beam from (0, 0, 0) to (1000, 0, 0) with only the fields that have no default.
+        public static JObject Beam(int id, object more = null) => With(new
+        {
+            Type = "BEAM", ID = id, Profile = new { ProfileString = "HEA200" }, Material = new { }, Position = new { },
+            PartNumber = new { }, AssemblyNumber = new { }, DeformingData = new { },
+            StartPoint = P(0, 0, 0), EndPoint = P(1000, 0, 0), StartPointOffset = new { }, EndPointOffset = new { }
+        }, more);
 
         public static string Dynamic(ModelObject model_object, string name)
         {

@@ -6,16 +6,6 @@ namespace CEPlugin.Tests
 {
     public class RunTests
     {
-        const string CS = @"""ComponentCoordinateSystem"":{""Origin"":{""X"":0,""Y"":0,""Z"":0},""AxisX"":{""X"":1,""Y"":0,""Z"":0},""AxisY"":{""X"":0,""Y"":1,""Z"":0}},
-            ""CoordinateSystemDisplacement"":{""X"":10,""Y"":20,""Z"":30}";
-
-        public const string BEAM = @"{""Type"":""BEAM"",""ID"":1,""Name"":""Балка"",""Class"":""5"",
-            ""Profile"":{""ProfileString"":""HEA200""},""Material"":{""MaterialString"":""S235""},
-            ""Position"":{""Depth"":0},""PartNumber"":{""Prefix"":""P""},""AssemblyNumber"":{""Prefix"":""A""},""DeformingData"":{},
-            ""StartPoint"":{""X"":0,""Y"":0,""Z"":0},""EndPoint"":{""X"":1000,""Y"":0,""Z"":0},""StartPointOffset"":{},""EndPointOffset"":{}}";
-
-        public static string Payload(string items, string extra = "") => $@"{{{CS},""Items"":[{items}]{extra}}}";
-
         [Fact]
         public void Without_payload_asks_the_companion_for_data()
         {
@@ -30,7 +20,7 @@ namespace CEPlugin.Tests
         [Fact]
         public void Payload_with_a_beam_builds_it_and_reports_the_change()
         {
-            var outcome = Host.Run(Payload(BEAM));
+            var outcome = Host.Run(Host.Payload(new[] { Host.Beam(1) }));
 
             Assert.True(outcome.Result);
             Assert.Equal("CE_PLUGIN_CHANGED", outcome.Signal);
@@ -45,7 +35,7 @@ namespace CEPlugin.Tests
         [Fact]
         public void Boolean_part_on_an_unknown_father_fails_the_rebuild()
         {
-            var outcome = Host.Run(Payload(@"{""Type"":""BOOLEAN_PART"",""ID"":2,""Father"":99}"));
+            var outcome = Host.Run(Host.Payload(new[] { new { Type = "BOOLEAN_PART", ID = 2, Father = 99 } }));
 
             Assert.False(outcome.Result);
             Assert.Equal("CE_PLUGIN_CHANGED_WRONG", outcome.Signal);
@@ -55,12 +45,12 @@ namespace CEPlugin.Tests
         [Fact]
         public void Without_the_companion_the_error_goes_to_the_log()
         {
-            long logged = File.Exists(Host.LogPath) ? new FileInfo(Host.LogPath).Length : 0;
+            string logged = File.Exists(Host.LogPath) ? File.ReadAllText(Host.LogPath) : "";
 
             var outcome = Host.Run("", with_companion: false);
 
             Assert.False(outcome.Result);
-            string log = File.ReadAllText(Host.LogPath).Substring((int)logged);
+            string log = File.ReadAllText(Host.LogPath).Substring(logged.Length);
             Assert.Contains("FileNotFoundException", log);
         }
     }
