@@ -59,3 +59,13 @@ namespace Tekla.Structures.Model.Operations
         public static void DisplayPrompt(string message) => Console.WriteLine(message);
     }
 }
+
+namespace Tekla.Structures.Dialog
+{
+    public class PluginFormBase : System.Windows.Forms.Form
+    {
+        // The host applies the window to the selected components and runs the plug-in again; a
+        // line on standard output stands for that here.
+        public void Modify() => Console.WriteLine("Компонент изменён: хост запускает плагин заново.");
+    }
+}
