@@ -66,7 +66,6 @@ namespace CEPlugin
                     break;
                 case Tekla.Structures.Plugins.PluginBase.InputDefinition.InputTypeEnum.INPUT_2_POINTS:
                     ArrayList points = definition.GetInput() as ArrayList;
-                    jw.WriteStartObject();
                     jw.WritePropertyName("Points");
                     jw.WriteStartArray(); // INPUTLINE_ARRAY
                     foreach (Tekla.Structures.Geometry3d.Point pt in points.OfType<Tekla.Structures.Geometry3d.Point>())
@@ -74,10 +73,10 @@ namespace CEPlugin
                         jw.WriteRawValue(pt.SerializeAsString());
                     }
                     jw.WriteEndArray(); // INPUTLINE_ARRAY
-                    jw.WriteEndObject();
 
                     break;
                 case Tekla.Structures.Plugins.PluginBase.InputDefinition.InputTypeEnum.INPUT_POLYGON:
+                    jw.WritePropertyName("Polygon");
                     jw.WriteValue("INPUT_POLIGON_NOT_SERIALIZED!!!");
                     
                     break;
@@ -89,7 +88,6 @@ namespace CEPlugin
                     break;
                 case Tekla.Structures.Plugins.PluginBase.InputDefinition.InputTypeEnum.INPUT_N_OBJECTS:
                     ArrayList ids = definition.GetInput() as ArrayList;
-                    jw.WriteStartObject();
                     jw.WritePropertyName("Identifiers");
                     jw.WriteStartArray(); // SELECTEDOBJECTS_ARRAY
                     foreach (Tekla.Structures.Identifier id_i in ids.OfType<Tekla.Structures.Identifier>())
@@ -97,7 +95,6 @@ namespace CEPlugin
                         jw.WriteValue(id_i.ID);
                     }
                     jw.WriteEndArray(); // SELECTEDOBJECTS_ARRAY
-                    jw.WriteEndObject();
 
                     break;
             }
