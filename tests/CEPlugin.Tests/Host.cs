@@ -38,7 +38,7 @@ namespace CEPlugin.Tests
             // What the Run left in the model, in the order of insertion.
             public List<ModelObject> Created;
 
-            public T Single<T>(System.Func<T, bool> where = null) where T : ModelObject => Created.OfType<T>().Single(where ?? (o => true));
+            public T Single<T>() where T : ModelObject => Created.OfType<T>().Single();
         }
 
         public static Outcome Run(string payload, List<PluginBase.InputDefinition> input = null, bool with_companion = true)
