@@ -318,6 +318,8 @@ namespace CEPlugin
 
         bool create_beam(Newtonsoft.Json.Linq.JObject beam_data, Vector displacement, Dictionary<int, ModelObject> objects, bool as_boolean_operative_part, out Beam beam)
         {
+            bool result = false;
+
             try
             {
                 int object_id = beam_data.Value<int>("ID");
@@ -353,6 +355,8 @@ namespace CEPlugin
 
                     if (!as_boolean_operative_part)
                         set_other_properties(beam, phase, attributes_string, attributes_int, attributes_double, component_identifier, item_identifier, instance_identifier);
+
+                    result = true;
                 }
             }
             catch (Exception exception)
@@ -360,10 +364,8 @@ namespace CEPlugin
                 CEPluginLogger.Current.Error(exception);
                 beam = null;
             }
-            // A beam that deserialized but failed to insert is still non-null here, so this method
-            // reports success for it; the plate and polybeam versions report only successful
-            // inserts.
-            return beam != null;
+
+            return result;
         }
 
         bool create_plate(Newtonsoft.Json.Linq.JObject plate_data, Vector displacement, Dictionary<int, ModelObject> objects, bool as_boolean_operative_part, out ContourPlate plate)

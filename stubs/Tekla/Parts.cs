@@ -58,6 +58,10 @@ namespace Tekla.Structures.Model
 
         public Beam() { }
         public Beam(BeamTypeEnum type) { }
+
+        // The host refuses a beam of zero length.
+        public override bool Insert() =>
+            (StartPoint.X != EndPoint.X || StartPoint.Y != EndPoint.Y || StartPoint.Z != EndPoint.Z) && base.Insert();
     }
 
     public class PolyBeam : Part

@@ -25,7 +25,7 @@ namespace CEPlugin.Tests
 
         static Beam existing_part()
         {
-            var part = new Beam();
+            var part = new Beam { EndPoint = new Point(100, 0, 0) };
             part.Insert();
             return part;
         }

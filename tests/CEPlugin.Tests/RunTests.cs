@@ -43,6 +43,21 @@ namespace CEPlugin.Tests
         }
 
         [Fact]
+        public void Beam_that_the_host_refuses_fails_the_rebuild_and_its_boolean()
+        {
+            var zero_length = new { StartPoint = Host.P(500, 0, 0), EndPoint = Host.P(500, 0, 0) };
+            var outcome = Host.Run(Host.Payload(new object[]
+            {
+                Host.Beam(1), Host.Beam(2, zero_length),
+                new { Type = "BOOLEAN_PART", ID = 3, Father = 1, BooleanType = 1, OperativePartType = "BEAM", OperativePart = Host.Beam(4, zero_length) }
+            }));
+
+            Assert.False(outcome.Result);
+            Assert.Equal("CE_PLUGIN_CHANGED_WRONG", outcome.Signal);
+            Assert.Single(outcome.Created);
+        }
+
+        [Fact]
         public void Without_the_companion_the_error_goes_to_the_log()
         {
             string logged = File.Exists(Host.LogPath) ? File.ReadAllText(Host.LogPath) : "";
