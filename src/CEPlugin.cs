@@ -688,12 +688,11 @@ namespace CEPlugin
                 {
                     objects[object_id] = boolean;
 
-                    // The temporary operative part is only deleted after a successful insert; on
-                    // failure it remains in the model.
-                    operative_part.Delete();
-
                     result = true;
                 }
+                // The temporary operative part is deleted whether or not the boolean was inserted,
+                // so that a failed boolean leaves no stray part in the model.
+                operative_part.Delete();
             }
             catch (Exception exception)
             {
