@@ -847,8 +847,8 @@ namespace CEPlugin
                     // place before Set.
                     int id = Identifier.ID;
                     accessor.Write(0, ref id);
-                    EventWaitHandle changed = EventWaitHandle.OpenExisting("CE_PLUGIN_REQUEST_CHANGING");
-                    changed.Set();
+                    using (EventWaitHandle changed = EventWaitHandle.OpenExisting("CE_PLUGIN_REQUEST_CHANGING"))
+                        changed.Set();
                 }
             }
         }
@@ -864,8 +864,8 @@ namespace CEPlugin
                     // Success and failure are signalled through separate named events; both
                     // require the companion application to have created the events and the buffer,
                     // otherwise OpenExisting throws.
-                    EventWaitHandle changed = EventWaitHandle.OpenExisting(is_successful ? "CE_PLUGIN_CHANGED" : "CE_PLUGIN_CHANGED_WRONG");
-                    changed.Set();
+                    using (EventWaitHandle changed = EventWaitHandle.OpenExisting(is_successful ? "CE_PLUGIN_CHANGED" : "CE_PLUGIN_CHANGED_WRONG"))
+                        changed.Set();
                 }
             }
         }
