@@ -874,10 +874,10 @@ namespace CEPlugin
         {
             try
             {
-                // The date is stored in the universal sortable "u" format, taken from local time
-                // without conversion.
+                // The date is stored in the universal sortable "u" format, which marks it as UTC,
+                // so it is taken in UTC.
                 Component component = model.SelectModelObject(Identifier) as Component;
-                component.SetDynamicStringProperty("CHANGED", DateTime.Now.ToString("u"));
+                component.SetDynamicStringProperty("CHANGED", DateTime.UtcNow.ToString("u"));
             }
             catch (Exception exception)
             {

@@ -34,7 +34,7 @@ namespace CEPlugin
                 return;
             try
             {
-                File.AppendAllText(log_path, $"{DateTime.Now:u} {message}{Environment.NewLine}{exception}{Environment.NewLine}");
+                File.AppendAllText(log_path, $"{DateTime.UtcNow:u} {message}{Environment.NewLine}{exception}{Environment.NewLine}");
             }
             catch (Exception)
             {
