@@ -45,8 +45,7 @@ namespace CEPlugin
         {
             initialize_tekla_structures();
 
-            AppDomain d = AppDomain.CurrentDomain;
-            d.AssemblyResolve += new ResolveEventHandler(assembly_resolve);
+            AppDomain.CurrentDomain.AssemblyResolve += assembly_resolve;
         }
         /// <summary>
         /// Resolves the listed Tekla and support assemblies from the running Tekla Structures
