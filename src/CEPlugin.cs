@@ -89,7 +89,7 @@ namespace CEPlugin
                 // directory with its trailing separator, so the subfolder names can be appended
                 // directly.
                 string process_directory = process_module.FileName.Replace(process_module.ModuleName, "");
-                ts_directories = new string[] { $"{process_directory}", $"{process_directory}plugins", $"{process_directory}dialogs", $"{process_directory}applications\\Tekla\\Common" };
+                ts_directories = new string[] { process_directory, $"{process_directory}plugins", $"{process_directory}dialogs", $"{process_directory}applications\\Tekla\\Common" };
             }
         }
 
@@ -274,7 +274,7 @@ namespace CEPlugin
                 beamXaxis.Profile.ProfileString = $"D{line_char_height}";
                 beamXaxis.Position.Depth = Position.DepthEnum.MIDDLE;
                 beamXaxis.Position.Plane = Position.PlaneEnum.MIDDLE;
-                beamXaxis.Name = $"Ось X";
+                beamXaxis.Name = "Ось X";
                 beamXaxis.Class = "2";
                 beamXaxis.Insert();
                 Beam beamYaxis = new Beam(Beam.BeamTypeEnum.BEAM)
@@ -285,7 +285,7 @@ namespace CEPlugin
                 beamYaxis.Profile.ProfileString = $"D{line_char_height}";
                 beamYaxis.Position.Depth = Position.DepthEnum.MIDDLE;
                 beamYaxis.Position.Plane = Position.PlaneEnum.MIDDLE;
-                beamYaxis.Name = $"Ось Y";
+                beamYaxis.Name = "Ось Y";
                 beamYaxis.Class = "3";
                 beamYaxis.Insert();
                 Beam beamZaxis = new Beam(Beam.BeamTypeEnum.BEAM)
@@ -296,7 +296,7 @@ namespace CEPlugin
                 beamZaxis.Profile.ProfileString = $"D{line_char_height}";
                 beamZaxis.Position.Depth = Position.DepthEnum.MIDDLE;
                 beamZaxis.Position.Plane = Position.PlaneEnum.MIDDLE;
-                beamZaxis.Name = $"Ось Z";
+                beamZaxis.Name = "Ось Z";
                 beamZaxis.Class = "4";
                 beamZaxis.Insert();
             }
