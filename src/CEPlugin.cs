@@ -265,13 +265,13 @@ namespace CEPlugin
             // profile of diameter 20; their classes 2, 3 and 4 distinguish them from each other.
             if (((Newtonsoft.Json.Linq.JObject)items_dynamic).Value<bool>("CreateAxes"))
             {
-                int line_char_height = 20;
+                int axis_diameter = 20;
                 Beam beamXaxis = new Beam(Beam.BeamTypeEnum.BEAM)
                 {
                     StartPoint = new Point(),
                     EndPoint = new Point(100, 0, 0)
                 };
-                beamXaxis.Profile.ProfileString = $"D{line_char_height}";
+                beamXaxis.Profile.ProfileString = $"D{axis_diameter}";
                 beamXaxis.Position.Depth = Position.DepthEnum.MIDDLE;
                 beamXaxis.Position.Plane = Position.PlaneEnum.MIDDLE;
                 beamXaxis.Name = "Ось X";
@@ -282,7 +282,7 @@ namespace CEPlugin
                     StartPoint = new Point(),
                     EndPoint = new Point(0, 100, 0)
                 };
-                beamYaxis.Profile.ProfileString = $"D{line_char_height}";
+                beamYaxis.Profile.ProfileString = $"D{axis_diameter}";
                 beamYaxis.Position.Depth = Position.DepthEnum.MIDDLE;
                 beamYaxis.Position.Plane = Position.PlaneEnum.MIDDLE;
                 beamYaxis.Name = "Ось Y";
@@ -293,7 +293,7 @@ namespace CEPlugin
                     StartPoint = new Point(),
                     EndPoint = new Point(0, 0, 100)
                 };
-                beamZaxis.Profile.ProfileString = $"D{line_char_height}";
+                beamZaxis.Profile.ProfileString = $"D{axis_diameter}";
                 beamZaxis.Position.Depth = Position.DepthEnum.MIDDLE;
                 beamZaxis.Position.Plane = Position.PlaneEnum.MIDDLE;
                 beamZaxis.Name = "Ось Z";
