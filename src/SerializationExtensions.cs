@@ -454,8 +454,7 @@ namespace CEPlugin
         {
             bolt_array.Bolt = data.Value<bool>("Bolt");
             bolt_array.BoltSize = data.Value<double>("BoltSize");
-            string temp = data.Value<string>("BoltStandard");
-            bolt_array.BoltStandard = temp.Split(':')[0];
+            bolt_array.BoltStandard = data.Value<string>("BoltStandard").Split(':')[0];
             bolt_array.BoltType = (BoltArray.BoltTypeEnum)data.Value<int>("BoltType");
             bolt_array.ConnectAssemblies = data.Value<bool>("ConnectAssemblies");
             bolt_array.CutLength = data.Value<double>("CutLength");
@@ -485,14 +484,12 @@ namespace CEPlugin
 
             foreach (var x in data.Value<JArray>("DistancesX"))
             {
-                double X = x.Value<double>();
-                bolt_array.AddBoltDistX(X);
+                bolt_array.AddBoltDistX(x.Value<double>());
             }
 
             foreach (var y in data.Value<JArray>("DistancesY"))
             {
-                double Y = y.Value<double>();
-                bolt_array.AddBoltDistY(Y);
+                bolt_array.AddBoltDistY(y.Value<double>());
             }
             define_bolt_parts(bolt_array, data, objects);
             read_bolt_identification(data, out attributes_string, out attributes_int, out attributes_double);
@@ -507,8 +504,7 @@ namespace CEPlugin
         {
             bolt_array.Bolt = data.Value<bool>("Bolt");
             bolt_array.BoltSize = data.Value<double>("BoltSize");
-            string temp = data.Value<string>("BoltStandard");
-            bolt_array.BoltStandard = temp.Split(':')[0];
+            bolt_array.BoltStandard = data.Value<string>("BoltStandard").Split(':')[0];
             bolt_array.BoltType = (BoltArray.BoltTypeEnum)data.Value<int>("BoltType");
             bolt_array.ConnectAssemblies = data.Value<bool>("ConnectAssemblies");
             bolt_array.CutLength = data.Value<double>("CutLength");
@@ -538,14 +534,12 @@ namespace CEPlugin
 
             foreach (var x in data.Value<JArray>("DistancesX"))
             {
-                double X = x.Value<double>();
-                bolt_array.AddBoltDistX(X);
+                bolt_array.AddBoltDistX(x.Value<double>());
             }
 
             foreach (var y in data.Value<JArray>("DistancesY"))
             {
-                double Y = y.Value<double>();
-                bolt_array.AddBoltDistY(Y);
+                bolt_array.AddBoltDistY(y.Value<double>());
             }
             define_bolt_parts(bolt_array, data, objects);
             read_bolt_identification(data, out attributes_string, out attributes_int, out attributes_double);
