@@ -495,66 +495,66 @@ namespace CEPlugin
             read_bolt_identification(data, out attributes_string, out attributes_int, out attributes_double);
         }
 
-        internal static void Deserialize(this BoltXYList bolt_array,
+        internal static void Deserialize(this BoltXYList bolt_xy_list,
                                          JObject data,
                                          System.Collections.Generic.Dictionary<int, ModelObject> objects,
                                          out System.Collections.Generic.Dictionary<string, string> attributes_string,
                                          out System.Collections.Generic.Dictionary<string, int?> attributes_int,
                                          out System.Collections.Generic.Dictionary<string, double?> attributes_double)
         {
-            bolt_array.Bolt = data.Value<bool>("Bolt");
-            bolt_array.BoltSize = data.Value<double>("BoltSize");
-            bolt_array.BoltStandard = data.Value<string>("BoltStandard").Split(':')[0];
-            bolt_array.BoltType = (BoltArray.BoltTypeEnum)data.Value<int>("BoltType");
-            bolt_array.ConnectAssemblies = data.Value<bool>("ConnectAssemblies");
-            bolt_array.CutLength = data.Value<double>("CutLength");
-            bolt_array.EndPointOffset.Deserialize(data.Value<JObject>("EndPointOffset"));
-            bolt_array.ExtraLength = data.Value<double>("ExtraLength");
-            bolt_array.FirstPosition.Deserialize(data.Value<JObject>("FirstPosition"));
-            bolt_array.Hole1 = data.Value<bool>("Hole1");
-            bolt_array.Hole2 = data.Value<bool>("Hole2");
-            bolt_array.Hole3 = data.Value<bool>("Hole3");
-            bolt_array.Hole4 = data.Value<bool>("Hole4");
-            bolt_array.Hole5 = data.Value<bool>("Hole5");
-            bolt_array.HoleType = (BoltArray.BoltHoleTypeEnum)data.Value<int>("HoleType");
-            bolt_array.Length = data.Value<double>("Length");
-            bolt_array.Nut1 = data.Value<bool>("Nut1");
-            bolt_array.Nut2 = data.Value<bool>("Nut2");
-            bolt_array.Position.Deserialize(data.Value<JObject>("Position"));
-            bolt_array.RotateSlots = (BoltArray.BoltRotateSlotsEnum)data.Value<int>("RotateSlots");
-            bolt_array.SecondPosition.Deserialize(data.Value<JObject>("SecondPosition"));
-            bolt_array.SlottedHoleX = data.Value<double>("SlottedHoleX");
-            bolt_array.SlottedHoleY = data.Value<double>("SlottedHoleY");
-            bolt_array.StartPointOffset.Deserialize(data.Value<JObject>("StartPointOffset"));
-            bolt_array.ThreadInMaterial = (BoltArray.BoltThreadInMaterialEnum)data.Value<int>("ThreadInMaterial");
-            bolt_array.Tolerance = data.Value<double>("Tolerance");
-            bolt_array.Washer1 = data.Value<bool>("Washer1");
-            bolt_array.Washer2 = data.Value<bool>("Washer2");
-            bolt_array.Washer3 = data.Value<bool>("Washer3");
+            bolt_xy_list.Bolt = data.Value<bool>("Bolt");
+            bolt_xy_list.BoltSize = data.Value<double>("BoltSize");
+            bolt_xy_list.BoltStandard = data.Value<string>("BoltStandard").Split(':')[0];
+            bolt_xy_list.BoltType = (BoltArray.BoltTypeEnum)data.Value<int>("BoltType");
+            bolt_xy_list.ConnectAssemblies = data.Value<bool>("ConnectAssemblies");
+            bolt_xy_list.CutLength = data.Value<double>("CutLength");
+            bolt_xy_list.EndPointOffset.Deserialize(data.Value<JObject>("EndPointOffset"));
+            bolt_xy_list.ExtraLength = data.Value<double>("ExtraLength");
+            bolt_xy_list.FirstPosition.Deserialize(data.Value<JObject>("FirstPosition"));
+            bolt_xy_list.Hole1 = data.Value<bool>("Hole1");
+            bolt_xy_list.Hole2 = data.Value<bool>("Hole2");
+            bolt_xy_list.Hole3 = data.Value<bool>("Hole3");
+            bolt_xy_list.Hole4 = data.Value<bool>("Hole4");
+            bolt_xy_list.Hole5 = data.Value<bool>("Hole5");
+            bolt_xy_list.HoleType = (BoltArray.BoltHoleTypeEnum)data.Value<int>("HoleType");
+            bolt_xy_list.Length = data.Value<double>("Length");
+            bolt_xy_list.Nut1 = data.Value<bool>("Nut1");
+            bolt_xy_list.Nut2 = data.Value<bool>("Nut2");
+            bolt_xy_list.Position.Deserialize(data.Value<JObject>("Position"));
+            bolt_xy_list.RotateSlots = (BoltArray.BoltRotateSlotsEnum)data.Value<int>("RotateSlots");
+            bolt_xy_list.SecondPosition.Deserialize(data.Value<JObject>("SecondPosition"));
+            bolt_xy_list.SlottedHoleX = data.Value<double>("SlottedHoleX");
+            bolt_xy_list.SlottedHoleY = data.Value<double>("SlottedHoleY");
+            bolt_xy_list.StartPointOffset.Deserialize(data.Value<JObject>("StartPointOffset"));
+            bolt_xy_list.ThreadInMaterial = (BoltArray.BoltThreadInMaterialEnum)data.Value<int>("ThreadInMaterial");
+            bolt_xy_list.Tolerance = data.Value<double>("Tolerance");
+            bolt_xy_list.Washer1 = data.Value<bool>("Washer1");
+            bolt_xy_list.Washer2 = data.Value<bool>("Washer2");
+            bolt_xy_list.Washer3 = data.Value<bool>("Washer3");
 
             foreach (var x in data.Value<JArray>("DistancesX"))
             {
-                bolt_array.AddBoltDistX(x.Value<double>());
+                bolt_xy_list.AddBoltDistX(x.Value<double>());
             }
 
             foreach (var y in data.Value<JArray>("DistancesY"))
             {
-                bolt_array.AddBoltDistY(y.Value<double>());
+                bolt_xy_list.AddBoltDistY(y.Value<double>());
             }
-            define_bolt_parts(bolt_array, data, objects);
+            define_bolt_parts(bolt_xy_list, data, objects);
             read_bolt_identification(data, out attributes_string, out attributes_int, out attributes_double);
         }
 
-        private static void define_bolt_parts(BoltGroup bolt_array, JObject data, System.Collections.Generic.Dictionary<int, ModelObject> objects)
+        private static void define_bolt_parts(BoltGroup bolt_group, JObject data, System.Collections.Generic.Dictionary<int, ModelObject> objects)
         {
             int part_to_bolt_to = data.Value<int>("PartToBoltTo");
-            bolt_array.PartToBoltTo = get_object(part_to_bolt_to, objects) as Part;
+            bolt_group.PartToBoltTo = get_object(part_to_bolt_to, objects) as Part;
             int part_to_be_bolted = data.Value<int>("PartToBeBolted");
-            bolt_array.PartToBeBolted = get_object(part_to_be_bolted, objects) as Part;
+            bolt_group.PartToBeBolted = get_object(part_to_be_bolted, objects) as Part;
             foreach (var part_id in data.Value<JArray>("OtherPartsToBolt"))
             {
                 int id = part_id.Value<int>();
-                bolt_array.OtherPartsToBolt.Add(get_object(id, objects) as Part);
+                bolt_group.OtherPartsToBolt.Add(get_object(id, objects) as Part);
             }
         }
 
