@@ -17,14 +17,6 @@ namespace Companion
         readonly MemoryMappedFile buffer_out = MemoryMappedFile.CreateNew("CE_BUFFER_OUT", BUFFER_OUT_CAPACITY);
         readonly EventWaitHandle[] events = Array.ConvertAll(event_names, name => new EventWaitHandle(false, EventResetMode.AutoReset, name));
 
-        public CompanionApplication()
-        {
-            // The plug-in keeps the events it opens, so an event can outlive an earlier companion
-            // with a signal that nobody took.
-            foreach (EventWaitHandle signal in events)
-                signal.Reset();
-        }
-
         // The payload goes out as an Int32 byte count at offset 0 followed by its UTF-8 bytes.
         public void Send(string payload)
         {
